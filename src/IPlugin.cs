@@ -1,0 +1,8 @@
+namespace OpenClawJsonViewer
+{
+    public interface IPlugin
+    {
+        string Name { get; }
+        void Initialize(MainForm host);
+    }
+}
