@@ -1,0 +1,139 @@
+using System.Globalization;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using System.Windows.Forms;
+using Xunit;
+
+namespace OpenClawJsonViewer.Tests;
+
+/// <summary>Reaches private handlers and fields, and answers the dialogs that a call opens.</summary>
+internal static class Ui
+{
+    private const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+    public static void Init()
+    {
+        Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+    }
+
+    public static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, All).GetValue(o);
+
+    public static object Call(object o, string name, params object[] args)
+    {
+        try { return o.GetType().GetMethod(name, All).Invoke(o, args); }
+        catch (TargetInvocationException e) { throw e.InnerException; }
+    }
+
+    public static void Click(object o, string handler) => Call(o, handler, null, EventArgs.Empty);
+
+    public static IEnumerable<Control> Controls(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Controls(x)));
+
+    /// <summary>Clicks the button with one of these texts.</summary>
+    public static void Press(Form f, params string[] texts) => Controls(f).OfType<Button>().First(b => texts.Contains(b.Text)).PerformClick();
+
+    public static void Ok(Form f) => Press(f, "OK", "Yes", "确定");
+
+    /// <summary>
+    /// Runs act, then pumps messages until done() holds. Each dialog that opens meanwhile is handed to
+    /// the next answer (Ok when there is none). Returns "caption|message" for each dialog.
+    /// </summary>
+    public static List<string> Dialogs(Func<bool> done, Action act, params Action<Form>[] answers)
+    {
+        var seen = new List<string>();
+        var before = new HashSet<Form>(Application.OpenForms.Cast<Form>());
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (s, e) =>
+        {
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+            {
+                if (!before.Add(f) || !f.Visible) continue;
+                FieldInfo text = f.GetType().GetField("msgbox_text", All);
+                seen.Add(f.Text + "|" + text?.GetValue(f));
+                (seen.Count <= answers.Length ? answers[seen.Count - 1] : Ok)(f);
+            }
+        };
+        timer.Start();
+        try
+        {
+            act();
+            var until = DateTime.Now.AddSeconds(60);
+            while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(10); }
+            Assert.True(done(), "timed out");
+        }
+        finally { timer.Dispose(); }
+        return seen;
+    }
+
+    public static List<string> Dialogs(Action act, params Action<Form>[] answers) => Dialogs(() => true, act, answers);
+}
+
+/// <summary>The main window on a temp copy of openclaw.json, and the editor in its tab.</summary>
+internal sealed class Editor : IDisposable
+{
+    public const string Sample = @"{
+  ""meta"": { ""lastTouchedVersion"": ""2026.1.1"" },
+  ""models"": {
+    ""mode"": ""merge"",
+    ""providers"": {
+      ""welravia"": {
+        ""baseUrl"": ""https://api.model-gateway.example/v1"", ""apiKey"": ""wk-shared"", ""api"": ""openai-completions"",
+        ""models"": [ { ""id"": ""glm-5"", ""name"": ""glm-5"", ""contextWindow"": 128000, ""maxTokens"": 8192, ""apiKey"": ""wk-own"" },
+                     { ""id"": ""mystery"" } ]
+      },
+      ""deepseek"": {
+        ""baseUrl"": ""https://api.deepseek.com/v1"", ""apiKey"": ""sk-one"", ""api"": ""openai-completions"",
+        ""models"": [
+          { ""id"": ""deepseek-chat"", ""name"": ""deepseek-chat"", ""contextWindow"": 100000, ""maxTokens"": 8192, ""reasoning"": false, ""input"": [""text""] },
+          { ""id"": ""deepseek-coder"" },
+          { ""id"": ""DeepSeek-Chat "", ""name"": ""dup"" },
+          { ""id"": ""  "", ""name"": ""blank"" }
+        ]
+      },
+      ""ollama"": { ""baseUrl"": ""http://localhost:11434"", ""apiKey"": ""Any"", ""api"": ""openai-completions"",
+                  ""models"": [ { ""id"": ""qwen2.5:7b"", ""contextWindow"": 32768, ""maxTokens"": 8192 } ] }
+    }
+  },
+  ""agents"": { ""defaults"": { ""workspace"": ""/tmp/ws"", ""models"": { ""deepseek/deepseek-chat"": { ""alias"": ""ds"" } } } },
+  ""gateway"": { ""port"": 18789 }
+}";
+
+    public readonly string Dir = Path.Combine(Path.GetTempPath(), "ocv-" + Guid.NewGuid().ToString("N"));
+    public string FilePath => Path.Combine(Dir, "openclaw.json");
+    public readonly MainForm Main;
+    public readonly ModelEditorControl Control;
+
+    public Editor(string json = Sample)
+    {
+        Ui.Init();
+        Directory.CreateDirectory(Dir);
+        File.WriteAllText(FilePath, json);
+        Main = new MainForm(Dir);
+        Main.Show();
+        Control = (ModelEditorControl)Tabs.SelectedTab.Controls[0];
+    }
+
+    public TabControl Tabs => Ui.Field<TabControl>(Main, "tabControl");
+    public T F<T>(string name) => Ui.Field<T>(Control, name);
+    public void Click(string handler) => Ui.Click(Control, handler);
+    public string Status => F<Label>("lblStatus").Text;
+    public TreeView Tree => F<TreeView>("treeModels");
+    public JsonNode Disk => JsonNode.Parse(File.ReadAllText(FilePath));
+    public JsonNode Provider(string id) => Disk["models"]["providers"][id];
+    public JsonNode Aliases => Disk["agents"]["defaults"]["models"];
+
+    /// <summary>Selects "provider" or "provider/model" in the tree, as a click would.</summary>
+    public void Select(string path)
+    {
+        string[] p = path.Split(new[] { '/' }, 2);
+        TreeNode node = Tree.Nodes.Cast<TreeNode>().First(n => n.Text == p[0]);
+        if (p.Length > 1) node = node.Nodes.Cast<TreeNode>().First(n => ((ModelInfo)n.Tag).modelId == p[1]);
+        Tree.SelectedNode = node;
+    }
+
+    public void Dispose()
+    {
+        Main.Dispose();
+        Directory.Delete(Dir, true);
+    }
+}
