@@ -1921,9 +1921,9 @@ namespace OpenClawJsonViewer
             // ModelEditorControl
             // 
             BackColor = Color.White;
+            Controls.Add(menuStrip);
             Controls.Add(mainSplit);
             Controls.Add(lblStatus);
-            Controls.Add(menuStrip);
             Font = new Font("Microsoft YaHei UI", 9F);
             ForeColor = Color.Black;
             Name = "ModelEditorControl";

@@ -135,6 +135,7 @@ public class JobTests
         Assert.Equal(new[] { "deepseek-chat", "deepseek-coder" }, Names(ed.Tree.Nodes[0].Nodes));
         Assert.Contains("已加载 5 个模型（清理重复 2 项）", ed.Status);
 
+        Assert.Same(ed.F<MenuStrip>("menuStrip"), ed.Control.GetChildAtPoint(new System.Drawing.Point(10, 10)));
         File.WriteAllText(ed.FilePath, @"{ ""models"": { ""providers"": { ""zeta"": { ""models"": [ { ""id"": ""m"" } ] }, ""alpha"": {} } } }");
         ed.Click("menuReload_Click");
         Assert.Equal(new[] { "alpha", "zeta" }, Names(ed.Tree.Nodes));
