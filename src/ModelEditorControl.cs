@@ -592,7 +592,7 @@ namespace OpenClawJsonViewer
                 else
                 {
                     var selectedNode = treeModels.SelectedNode;
-                    if (selectedNode?.Parent == null && selectedNode?.Tag == null)
+                    if (selectedNode != null && selectedNode.Parent == null && selectedNode.Tag == null)
                     {
                         string providerId = selectedNode.Text;
                         var provider = currentConfig?.models?.providers?.FirstOrDefault(p => p.Key == providerId).Value;

@@ -95,9 +95,11 @@ public class RuleTests
     }
 
     [Fact]
-    public void Save_stores_a_models_api_only_where_it_differs_and_provider_edits_with_ollama_locked_to_Any()
+    public void Save_works_with_nothing_selected_stores_a_models_api_only_where_it_differs_and_provider_edits_with_ollama_locked_to_Any()
     {
         using var ed = new Editor();
+        Assert.Empty(Ui.Dialogs(() => ed.Click("menuSave_Click")));
+        Assert.Single(Directory.GetFiles(ed.Dir, "openclaw.json.bak.*"));
         ed.Select("deepseek/deepseek-coder");
         ed.F<ComboBox>("cboApiKey").Text = "sk-one";
         ed.F<ComboBox>("cboApiType").Text = "anthropic";

@@ -41,6 +41,7 @@ internal static class Ui
     public static List<string> Dialogs(Func<bool> done, Action act, params Action<Form>[] answers)
     {
         var seen = new List<string>();
+        Exception failure = null;
         var before = new HashSet<Form>(Application.OpenForms.Cast<Form>());
         var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (s, e) =>
@@ -50,7 +51,8 @@ internal static class Ui
                 if (!before.Add(f) || !f.Visible) continue;
                 FieldInfo text = f.GetType().GetField("msgbox_text", All);
                 seen.Add(f.Text + "|" + text?.GetValue(f));
-                (seen.Count <= answers.Length ? answers[seen.Count - 1] : Ok)(f);
+                try { (seen.Count <= answers.Length ? answers[seen.Count - 1] : Ok)(f); }
+                catch (Exception ex) { failure = ex; f.Close(); }
             }
         };
         timer.Start();
@@ -60,6 +62,7 @@ internal static class Ui
             var until = DateTime.Now.AddSeconds(60);
             while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(10); }
             Assert.True(done(), "timed out");
+            if (failure != null) throw failure;
         }
         finally { timer.Dispose(); }
         return seen;
