@@ -79,7 +79,8 @@ namespace OpenClawJsonViewer
             Controls.Add(split);
             Controls.Add(titleBar);
 
-            ShowDiff(jsonA, jsonB);
+            // The boxes keep their colours only once their handles exist (Mono drops them before).
+            Load += (s, e) => ShowDiff(jsonA, jsonB);
         }
 
         private RichTextBox CreateBox()

@@ -30,6 +30,7 @@ namespace OpenClawJsonViewer
         private ToolStripMenuItem menuFile;
         private ToolStripMenuItem menuSave;
         private ToolStripMenuItem menuReload;
+        private ToolStripMenuItem menuCompare;
         private ToolStripMenuItem menuEdit;
         private ToolStripMenuItem menuUndo;
         private ToolStripMenuItem menuRedo;
@@ -130,6 +131,11 @@ namespace OpenClawJsonViewer
 
         private void menuSave_Click(object sender, EventArgs e) { SaveJson(); }
         private void menuReload_Click(object sender, EventArgs e) { LoadJson(); }
+        private void menuCompare_Click(object sender, EventArgs e)
+        {
+            string memoryJson = JsonSerializer.Serialize(currentConfig, new JsonSerializerOptions { WriteIndented = true });
+            using (var dlg = new JsonDiffForm(memoryJson, File.ReadAllText(currentFilePath))) dlg.ShowDialog();
+        }
         private void menuUndo_Click(object sender, EventArgs e) { Undo(); }
         private void menuRedo_Click(object sender, EventArgs e) { Redo(); }
         private async void btnSave_Click(object sender, EventArgs e) { SaveJson(); lblStatus.Text = "配置已保存！"; }
@@ -1408,6 +1414,7 @@ namespace OpenClawJsonViewer
             menuFile = new System.Windows.Forms.ToolStripMenuItem();
             menuSave = new System.Windows.Forms.ToolStripMenuItem();
             menuReload = new System.Windows.Forms.ToolStripMenuItem();
+            menuCompare = new System.Windows.Forms.ToolStripMenuItem();
             menuEdit = new System.Windows.Forms.ToolStripMenuItem();
             menuUndo = new System.Windows.Forms.ToolStripMenuItem();
             menuRedo = new System.Windows.Forms.ToolStripMenuItem();
@@ -1487,7 +1494,7 @@ namespace OpenClawJsonViewer
             // 
             // menuFile
             // 
-            menuFile.DropDownItems.AddRange(new ToolStripItem[] { menuSave, menuReload });
+            menuFile.DropDownItems.AddRange(new ToolStripItem[] { menuSave, menuReload, menuCompare });
             menuFile.ForeColor = Color.Black;
             menuFile.Name = "menuFile";
             menuFile.Size = new Size(44, 21);
@@ -1506,6 +1513,13 @@ namespace OpenClawJsonViewer
             menuReload.Size = new Size(148, 22);
             menuReload.Text = "重新加载";
             menuReload.Click += menuReload_Click;
+            // 
+            // menuCompare
+            // 
+            menuCompare.Name = "menuCompare";
+            menuCompare.Size = new Size(148, 22);
+            menuCompare.Text = "与磁盘文件对比";
+            menuCompare.Click += menuCompare_Click;
             // 
             // menuEdit
             // 
