@@ -11,7 +11,7 @@ namespace OpenClawJsonViewer
     public static class LicenseHelper
     {
         // ================= 固定 FTP 信息 =================
-        private static readonly string FtpHost = "203.0.113.10";
+        private static readonly string FtpHost = System.Configuration.ConfigurationManager.AppSettings["FtpHost"] ?? "203.0.113.10";
         private static readonly string FtpUser = "YOUR_FTP_USER";
         private static readonly string FtpPass = "YOUR_FTP_PASSWORD";
         private static readonly string RemoteDir = "/OpenClaw/OC_LicenceUser/";

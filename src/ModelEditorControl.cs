@@ -46,6 +46,7 @@ namespace OpenClawJsonViewer
         private Panel bottomButtonsPanel;
         private Button btnResetDefault;
         private Button btnPurchaseModel;
+        private Button btnPurchase;
         private Button btnAddProvider;
         private Button btnDemo;
         private Panel rightPanel;
@@ -147,7 +148,14 @@ namespace OpenClawJsonViewer
         private void btnDemo_Click(object sender, EventArgs e) { CreateDemoProvider(); }
         private void btnResetDefault_Click(object sender, EventArgs e) { ResetToDefault(); }
         private void ctxAddModel_Click(object sender, EventArgs e) { AddModelForSelectedProvider(); }
-        private void btnPurchase_Click(object sender, EventArgs e) { }
+        private async void btnPurchase_Click(object sender, EventArgs e)
+        {
+            using (var dlg = new PurchaseDialog())
+            {
+                if (dlg.ShowDialog() != DialogResult.OK) return;
+                await PurchaseAndSaveAsync(dlg.Email, dlg.PackageType, dlg.Amount);
+            }
+        }
 
         private void PopulateApiKeyCombo(string providerId, string providerApiKey)
         {
@@ -1410,6 +1418,7 @@ namespace OpenClawJsonViewer
         {
             components = new System.ComponentModel.Container();
             btnPurchaseModel = new System.Windows.Forms.Button();
+            btnPurchase = new System.Windows.Forms.Button();
             menuStrip = new System.Windows.Forms.MenuStrip();
             menuFile = new System.Windows.Forms.ToolStripMenuItem();
             menuSave = new System.Windows.Forms.ToolStripMenuItem();
@@ -1713,6 +1722,7 @@ namespace OpenClawJsonViewer
             // grpHelp
             // 
             grpHelp.BackColor = Color.White;
+            grpHelp.Controls.Add(btnPurchase);
             grpHelp.Controls.Add(lblHelp);
             grpHelp.Dock = DockStyle.Fill;
             grpHelp.ForeColor = Color.Black;
@@ -1723,6 +1733,21 @@ namespace OpenClawJsonViewer
             grpHelp.TabIndex = 0;
             grpHelp.TabStop = false;
             grpHelp.Text = "快捷操作";
+            // 
+            // btnPurchase
+            // 
+            btnPurchase.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+            btnPurchase.BackColor = Color.FromArgb(2, 159, 230);
+            btnPurchase.FlatAppearance.BorderSize = 0;
+            btnPurchase.FlatStyle = FlatStyle.Flat;
+            btnPurchase.ForeColor = Color.White;
+            btnPurchase.Location = new Point(366, 366);
+            btnPurchase.Name = "btnPurchase";
+            btnPurchase.Size = new Size(100, 30);
+            btnPurchase.TabIndex = 1;
+            btnPurchase.Text = "VIP年套餐";
+            btnPurchase.UseVisualStyleBackColor = false;
+            btnPurchase.Click += btnPurchase_Click;
             // 
             // lblHelp
             // 

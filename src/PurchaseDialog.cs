@@ -42,6 +42,7 @@ public class PurchaseDialog : Form
     public PurchaseDialog()
     {
         InitializeComponent();
+        txtEmail.Text = LicenseHelper.GetSavedEmail();
         LoadPricingAsync();
     }
     

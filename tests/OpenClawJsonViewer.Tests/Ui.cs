@@ -29,16 +29,20 @@ internal static class Ui
 
     public static IEnumerable<Control> Controls(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Controls(x)));
 
-    /// <summary>Clicks the button with one of these texts.</summary>
-    public static void Press(Form f, params string[] texts) => Controls(f).OfType<Button>().First(b => texts.Contains(b.Text)).PerformClick();
+    /// <summary>Clicks the button with one of these texts, from the message loop, so a dialog it opens can be answered too.</summary>
+    public static void Press(Form f, params string[] texts)
+    {
+        Button button = Controls(f).OfType<Button>().First(b => texts.Contains(b.Text));
+        f.BeginInvoke(new Action(button.PerformClick));
+    }
 
     public static void Ok(Form f) => Press(f, "OK", "Yes", "确定");
 
     /// <summary>
-    /// Runs act, then pumps messages until done() holds. Each dialog that opens meanwhile is handed to
-    /// the next answer (Ok when there is none). Returns "caption|message" for each dialog.
+    /// Runs act, then pumps messages until done(dialogs so far) holds. Each dialog that opens meanwhile is
+    /// handed to the next answer (Ok when there is none). Returns "caption|message" for each dialog.
     /// </summary>
-    public static List<string> Dialogs(Func<bool> done, Action act, params Action<Form>[] answers)
+    public static List<string> Dialogs(Func<List<string>, bool> done, Action act, params Action<Form>[] answers)
     {
         var seen = new List<string>();
         Exception failure = null;
@@ -60,15 +64,17 @@ internal static class Ui
         {
             act();
             var until = DateTime.Now.AddSeconds(60);
-            while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(10); }
-            Assert.True(done(), "timed out");
+            while (!done(seen) && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(10); }
+            Assert.True(done(seen), "timed out");
             if (failure != null) throw failure;
         }
         finally { timer.Dispose(); }
         return seen;
     }
 
-    public static List<string> Dialogs(Action act, params Action<Form>[] answers) => Dialogs(() => true, act, answers);
+    public static List<string> Dialogs(Func<bool> done, Action act, params Action<Form>[] answers) => Dialogs(_ => done(), act, answers);
+
+    public static List<string> Dialogs(Action act, params Action<Form>[] answers) => Dialogs(_ => true, act, answers);
 }
 
 /// <summary>The main window on a temp copy of openclaw.json, and the editor in its tab.</summary>
