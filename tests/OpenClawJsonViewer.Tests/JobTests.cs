@@ -17,7 +17,6 @@ public class MarkerPlugin : IPlugin
 public class JobTests
 {
     private static string[] Names(TreeNodeCollection nodes) => nodes.Cast<TreeNode>().Select(n => n.Text).ToArray();
-    private static ComboBox Combo(Form f) => Ui.Controls(f).OfType<ComboBox>().First();
 
     [Fact]
     public void J1_start_opens_a_folder_or_a_file_and_leaves_a_missing_path_in_the_box()
@@ -273,7 +272,7 @@ public class JobTests
         Ui.Dialogs(() => ed.Click("ctxDuplicate_Click"));
         ed.Select("deepseek/deepseek-chat");
         string offered = null;
-        Ui.Dialogs(() => ed.Click("ctxDuplicate_Click"), f => { offered = Combo(f).Text; Ui.Ok(f); });
+        Ui.Dialogs(() => ed.Click("ctxDuplicate_Click"), f => { offered = Ui.Combo(f).Text; Ui.Ok(f); });
         Assert.Equal("deepseek-chat_copy", offered);
 
         var config = ed.F<OpenClawConfig>("currentConfig");
@@ -287,7 +286,7 @@ public class JobTests
         Assert.Equal(Editor.Sample, File.ReadAllText(ed.FilePath));
 
         ed.Select("deepseek/deepseek-chat");
-        var seen = Ui.Dialogs(() => ed.Click("ctxDuplicate_Click"), f => { Combo(f).Text = "DeepSeek-Coder"; Ui.Ok(f); });
+        var seen = Ui.Dialogs(() => ed.Click("ctxDuplicate_Click"), f => { Ui.Combo(f).Text = "DeepSeek-Coder"; Ui.Ok(f); });
         Assert.Equal("提示|模型 ID 已存在：DeepSeek-Coder", seen[1]);
     }
 
@@ -313,11 +312,11 @@ public class JobTests
         using var ed = new Editor();
         ed.Select("deepseek");
         string[] offered = null;
-        Ui.Dialogs(() => ed.Click("ctxAddModel_Click"), f => { offered = Combo(f).Items.Cast<string>().ToArray(); Combo(f).Text = "deepseek-reasoner"; Ui.Ok(f); });
+        Ui.Dialogs(() => ed.Click("ctxAddModel_Click"), f => { offered = Ui.Combo(f).Items.Cast<string>().ToArray(); Ui.Combo(f).Text = "deepseek-reasoner"; Ui.Ok(f); });
         Assert.Equal(ModelRegistry.GetModelIds("deepseek"), offered);
 
         ed.Select("deepseek");
-        Ui.Dialogs(() => ed.Click("ctxAddModel_Click"), f => { Combo(f).Text = "brand-new"; Ui.Ok(f); });
+        Ui.Dialogs(() => ed.Click("ctxAddModel_Click"), f => { Ui.Combo(f).Text = "brand-new"; Ui.Ok(f); });
         var models = ed.F<OpenClawConfig>("currentConfig").models.providers["deepseek"].models;
         var known = models.Single(m => m.id == "deepseek-reasoner");
         Assert.Equal((64000, 8192, true), (known.contextWindow, known.maxTokens, known.reasoning));
@@ -325,7 +324,7 @@ public class JobTests
         Assert.Equal((65536, 8192, false), (unknown.contextWindow, unknown.maxTokens, unknown.reasoning));
 
         ed.Select("deepseek");
-        var seen = Ui.Dialogs(() => ed.Click("ctxAddModel_Click"), f => { Combo(f).Text = "deepseek-chat"; Ui.Ok(f); });
+        var seen = Ui.Dialogs(() => ed.Click("ctxAddModel_Click"), f => { Ui.Combo(f).Text = "deepseek-chat"; Ui.Ok(f); });
         Assert.Equal("提示|模型 ID 已存在：deepseek-chat", seen[1]);
     }
 
@@ -335,7 +334,7 @@ public class JobTests
         using var ed = new Editor();
         Ui.Dialogs(() => ed.Click("btnAddProvider_Click"), f =>
         {
-            Combo(f).SelectedItem = "anthropic";
+            Ui.Combo(f).SelectedItem = "anthropic";
             Ui.Controls(f).OfType<TextBox>().ElementAt(1).Text = "ak-1";
             Ui.Ok(f);
         });

@@ -7,7 +7,6 @@ namespace OpenClawJsonViewer.Tests;
 /// <summary>The rules, branches and error paths that the jobs rest on.</summary>
 public class RuleTests
 {
-    private static ComboBox Combo(Form f) => Ui.Controls(f).OfType<ComboBox>().First();
 
     [Theory]
     [InlineData(0, 4096, "上下文窗口必须大于 0|输出上限 (4,096) 不能超过上下文窗口 (0)", "")]
@@ -134,7 +133,7 @@ public class RuleTests
         using var ed = new Editor(@"{ ""models"": { ""providers"": { ""deepseek"": {} } } }");
         void fill(Form f, string id, string url, string key)
         {
-            Combo(f).Text = id;
+            Ui.Combo(f).Text = id;
             var boxes = Ui.Controls(f).OfType<TextBox>().ToArray();
             boxes[0].Text = url;
             boxes[1].Text = key;

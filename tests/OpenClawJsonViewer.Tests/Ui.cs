@@ -38,6 +38,9 @@ internal static class Ui
 
     public static void Ok(Form f) => Press(f, "OK", "Yes", "确定");
 
+    /// <summary>The first ComboBox of a dialog: InputDialog's value, AddProviderDialog's provider id.</summary>
+    public static ComboBox Combo(Form f) => Controls(f).OfType<ComboBox>().First();
+
     /// <summary>
     /// Runs act, then pumps messages until done(dialogs so far) holds. Each dialog that opens meanwhile is
     /// handed to the next answer (Ok when there is none). Returns "caption|message" for each dialog.
