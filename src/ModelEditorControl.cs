@@ -85,6 +85,13 @@ namespace OpenClawJsonViewer
             LoadJson();
         }
 
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            var e = new KeyEventArgs(keyData);
+            OnKeyDown(e);
+            return e.Handled || base.ProcessCmdKey(ref msg, keyData);
+        }
+
         private void cboModelId_SelectedIndexChanged(object sender, EventArgs e)
         {
             if (currentModel == null) return;
@@ -139,7 +146,7 @@ namespace OpenClawJsonViewer
         }
         private void menuUndo_Click(object sender, EventArgs e) { Undo(); }
         private void menuRedo_Click(object sender, EventArgs e) { Redo(); }
-        private async void btnSave_Click(object sender, EventArgs e) { SaveJson(); lblStatus.Text = "配置已保存！"; }
+        private async void btnSave_Click(object sender, EventArgs e) { if (SaveJson()) lblStatus.Text = "配置已保存！"; }
         private void btnTest_Click(object sender, EventArgs e) { TestModelConnection(); }
         private void ctxDuplicate_Click(object sender, EventArgs e) { DuplicateSelectedModel(); }
         private void ctxDelete_Click(object sender, EventArgs e) { DeleteSelectedModel(); }
@@ -369,6 +376,11 @@ namespace OpenClawJsonViewer
             }
         }
 
+        private void treeModels_MouseDown(object sender, MouseEventArgs e)
+        {
+            if (e.Button == MouseButtons.Right && treeModels.GetNodeAt(e.Location) is TreeNode node) treeModels.SelectedNode = node;
+        }
+
         private void treeModels_NodeMouseDoubleClick(object sender, TreeNodeMouseClickEventArgs e)
         {
             ModelInfo mi = e.Node?.Tag as ModelInfo;
@@ -506,16 +518,16 @@ namespace OpenClawJsonViewer
             catch (Exception ex) { MessageBox.Show("读取失败：" + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error); lblStatus.Text = "读取失败"; }
         }
 
-        private void SaveJson()
+        private bool SaveJson()
         {
             try
             {
-                if (!File.Exists(currentFilePath)) return;
+                if (!File.Exists(currentFilePath)) return false;
                 if (currentConfig == null)
                 {
                     MessageBox.Show("当前文件未通过 Schema 验证，已禁止保存以防止覆盖原配置。\n请先打开一个包含 models/providers 的 OpenClaw 配置文件。", "禁止保存", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     lblStatus.Text = "未通过 Schema 验证，保存已拦截";
-                    return;
+                    return false;
                 }
                 if (currentModel != null)
                 {
@@ -528,12 +540,12 @@ namespace OpenClawJsonViewer
                     if (errors.Count > 0)
                     {
                         var result = MessageBox.Show("以下问题需要修复：\n\n" + string.Join("\n", errors.Select(e => "· " + e)) + "\n\n是否仍然保存？", "校验错误", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
-                        if (result != DialogResult.Yes) return;
+                        if (result != DialogResult.Yes) return false;
                     }
                     else if (warnings.Count > 0)
                     {
                         var result = MessageBox.Show("以下值可能不合理：\n\n" + string.Join("\n", warnings.Select(w => "· " + w)) + "\n\n是否仍然保存？", "校验警告", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
-                        if (result != DialogResult.Yes) return;
+                        if (result != DialogResult.Yes) return false;
                     }
                 }
                 List<string> missing = new List<string>();
@@ -661,8 +673,9 @@ namespace OpenClawJsonViewer
                     }
                 }
                 lblStatus.Text = "已保存：" + currentFilePath;
+                return true;
             }
-            catch (Exception ex) { MessageBox.Show("保存失败：" + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+            catch (Exception ex) { MessageBox.Show("保存失败：" + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error); return false; }
         }
 
         private void AutoSaveJson()
@@ -1612,6 +1625,7 @@ namespace OpenClawJsonViewer
             treeModels.Size = new Size(384, 590);
             treeModels.TabIndex = 0;
             treeModels.AfterSelect += treeModels_AfterSelect;
+            treeModels.MouseDown += treeModels_MouseDown;
             treeModels.NodeMouseDoubleClick += treeModels_NodeMouseDoubleClick;
             // 
             // ctxTree

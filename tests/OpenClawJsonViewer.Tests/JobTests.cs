@@ -211,6 +211,7 @@ public class JobTests
 
         Assert.Empty(Ui.Dialogs(() => ed.Click("btnSave_Click")));
 
+        Assert.Equal("配置已保存！", ed.Status);
         Assert.Single(Directory.GetFiles(ed.Dir, "openclaw.json.bak.*"));
         var model = ed.Provider("deepseek")["models"][0];
         Assert.Equal("deepseek-reasoner", (string)model["id"]);
@@ -235,16 +236,21 @@ public class JobTests
         using var ed = new Editor();
         ed.Select("deepseek/deepseek-chat");
         ed.F<TextBox>("txtContext").Text = "64000";
-        ed.Click("menuSave_Click");
+        Ui.Key(ed.F<TextBox>("txtContext"), Keys.Control | Keys.S);
         string saved = File.ReadAllText(ed.FilePath);
+        Assert.Equal(64000, (int)ed.Provider("deepseek")["models"][0]["contextWindow"]);
 
-        ed.Click("menuUndo_Click");
+        Ui.Key(ed.Tree, Keys.Control | Keys.Z);
         Assert.Equal(Editor.Sample, File.ReadAllText(ed.FilePath));
         Assert.Equal("已撤销", ed.Status);
 
+        Ui.Key(ed.Tree, Keys.Control | Keys.Y);
+        Assert.Equal(saved, File.ReadAllText(ed.FilePath));
+
+        ed.Click("menuUndo_Click");
+        Assert.Equal(Editor.Sample, File.ReadAllText(ed.FilePath));
         ed.Click("menuRedo_Click");
         Assert.Equal(saved, File.ReadAllText(ed.FilePath));
-        Assert.Equal(64000, (int)ed.Provider("deepseek")["models"][0]["contextWindow"]);
     }
 
     [Fact]
@@ -294,12 +300,18 @@ public class JobTests
     public void J13_delete_removes_a_model_or_a_provider_with_its_aliases_and_saves()
     {
         using var ed = new Editor();
-        ed.Select("deepseek/deepseek-chat");
-        Ui.Dialogs(() => ed.Click("ctxDelete_Click"));
+        ed.Select("deepseek/deepseek-coder");
+        ed.RightClick("deepseek/deepseek-chat");
+        var seen = Ui.Dialogs(() => ed.Click("ctxDelete_Click"));
+        Assert.Equal("确认删除|确定删除模型 deepseek/deepseek-chat？", seen.Single());
         Assert.Equal(new[] { "deepseek-coder" }, ed.Provider("deepseek")["models"].AsArray().Select(m => (string)m["id"]));
         Assert.Null(ed.Aliases["deepseek/deepseek-chat"]);
 
-        ed.Select("welravia");
+        ed.Select("deepseek/deepseek-coder");
+        ed.RightClick("welravia");
+        Ui.Call(ed.Control, "ctxTree_Opening", null, new System.ComponentModel.CancelEventArgs());
+        Assert.False(ed.F<ToolStripMenuItem>("ctxDelete").Available);
+        Assert.True(ed.F<ToolStripMenuItem>("ctxDeleteProvider").Available);
         Ui.Dialogs(() => ed.Click("ctxDeleteProvider_Click"));
         Assert.Null(ed.Provider("welravia"));
         Assert.DoesNotContain(ed.Aliases.AsObject(), a => a.Key.StartsWith("welravia/"));

@@ -70,8 +70,9 @@ public class RuleTests
         {
             Assert.Equal("Schema 验证失败|缺少 providers 节点", seen.Single());
             Assert.Empty(ed.Tree.Nodes);
-            seen = Ui.Dialogs(() => ed.Click("menuSave_Click"));
+            seen = Ui.Dialogs(() => ed.Click("btnSave_Click"));
             Assert.StartsWith("禁止保存|当前文件未通过 Schema 验证", seen.Single());
+            Assert.Equal("未通过 Schema 验证，保存已拦截", ed.Status);
             Assert.Equal(bad, File.ReadAllText(ed.FilePath));
             Assert.Empty(Directory.GetFiles(ed.Dir, "*.bak.*"));
         }
@@ -86,6 +87,7 @@ public class RuleTests
         var seen = Ui.Dialogs(() => ed.Click("btnSave_Click"), f => Ui.Press(f, "No"));
         Assert.StartsWith("校验错误|以下问题需要修复：\n\n· 输出上限 (200,000) 不能超过上下文窗口 (100,000)", seen.Single());
         Assert.Equal(Editor.Sample, File.ReadAllText(ed.FilePath));
+        Assert.NotEqual("配置已保存！", ed.Status);
 
         ed.F<TextBox>("txtContext").Text = "20000000";
         seen = Ui.Dialogs(() => ed.Click("btnSave_Click"));

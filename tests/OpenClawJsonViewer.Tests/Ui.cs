@@ -27,6 +27,13 @@ internal static class Ui
 
     public static void Click(object o, string handler) => Call(o, handler, null, EventArgs.Empty);
 
+    /// <summary>Hands keys to the focused control's ProcessCmdKey, which a key press goes through first.</summary>
+    public static void Key(Control focused, Keys keys)
+    {
+        focused.Focus();
+        Call(focused, "ProcessCmdKey", new Message(), keys);
+    }
+
     public static IEnumerable<Control> Controls(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Controls(x)));
 
     /// <summary>Clicks the button with one of these texts, from the message loop, so a dialog it opens can be answered too.</summary>
@@ -135,12 +142,20 @@ internal sealed class Editor : IDisposable
     public JsonNode Aliases => Disk["agents"]["defaults"]["models"];
 
     /// <summary>Selects "provider" or "provider/model" in the tree, as a click would.</summary>
-    public void Select(string path)
+    public void Select(string path) => Tree.SelectedNode = Node(path);
+
+    /// <summary>Presses the right button on the node, which comes before its context menu opens.</summary>
+    public void RightClick(string path)
+    {
+        var at = Node(path).Bounds.Location + new System.Drawing.Size(2, 2);
+        Ui.Call(Tree, "OnMouseDown", new MouseEventArgs(MouseButtons.Right, 1, at.X, at.Y, 0));
+    }
+
+    public TreeNode Node(string path)
     {
         string[] p = path.Split(new[] { '/' }, 2);
         TreeNode node = Tree.Nodes.Cast<TreeNode>().First(n => n.Text == p[0]);
-        if (p.Length > 1) node = node.Nodes.Cast<TreeNode>().First(n => ((ModelInfo)n.Tag).modelId == p[1]);
-        Tree.SelectedNode = node;
+        return p.Length > 1 ? node.Nodes.Cast<TreeNode>().First(n => ((ModelInfo)n.Tag).modelId == p[1]) : node;
     }
 
     public void Dispose()
