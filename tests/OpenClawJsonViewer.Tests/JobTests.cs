@@ -63,29 +63,20 @@ public class JobTests
     [Fact]
     public void J3_history_keeps_the_current_path_first_without_duplicates_and_at_most_20()
     {
-        string history = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OpenClawJsonViewer", "history.json");
-        string kept = File.Exists(history) ? File.ReadAllText(history) : null;
-        try
-        {
-            using var ed = new Editor();
-            var box = Ui.Field<ComboBox>(ed.Main, "txtJsonPath");
-            for (int i = 0; i < 25; i++) box.Items.Add("/tmp/h" + i + ".json");
-            box.Items.Add(ed.FilePath);
-            ed.Main.Close();
+        using var ed = new Editor();
+        var box = Ui.Field<ComboBox>(ed.Main, "txtJsonPath");
+        for (int i = 0; i < 25; i++) box.Items.Add("/tmp/h" + i + ".json");
+        box.Items.Add(ed.FilePath);
+        ed.Main.Close();
 
-            var saved = JsonSerializer.Deserialize<List<string>>(File.ReadAllText(history));
-            Assert.Equal(ed.FilePath, saved[0]);
-            Assert.Equal(20, saved.Count);
-            Assert.Equal(saved.Count, saved.Distinct().Count());
+        var saved = JsonSerializer.Deserialize<List<string>>(File.ReadAllText(Editor.History));
+        Assert.Equal(ed.FilePath, saved[0]);
+        Assert.Equal(20, saved.Count);
+        Assert.Equal(saved.Count, saved.Distinct().Count());
 
-            using var next = new MainForm();
-            Assert.Equal(ed.FilePath, Ui.Field<ComboBox>(next, "txtJsonPath").Text);
-            Assert.Equal(ed.FilePath, Ui.Field<TabControl>(next, "tabControl").SelectedTab.ToolTipText);
-        }
-        finally
-        {
-            if (kept == null) File.Delete(history); else File.WriteAllText(history, kept);
-        }
+        using var next = new MainForm();
+        Assert.Equal(ed.FilePath, Ui.Field<ComboBox>(next, "txtJsonPath").Text);
+        Assert.Equal(ed.FilePath, Ui.Field<TabControl>(next, "tabControl").SelectedTab.ToolTipText);
     }
 
     [Fact]

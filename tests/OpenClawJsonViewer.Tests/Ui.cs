@@ -87,7 +87,10 @@ internal static class Ui
     public static List<string> Dialogs(Action act, params Action<Form>[] answers) => Dialogs(_ => true, act, answers);
 }
 
-/// <summary>The main window on a temp copy of openclaw.json, and the editor in its tab.</summary>
+/// <summary>
+/// The main window on a temp copy of openclaw.json, and the editor in its tab. The user's path history
+/// is kept aside while it lives, so MainForm opens no other tab, and is put back on Dispose.
+/// </summary>
 internal sealed class Editor : IDisposable
 {
     public const string Sample = @"{
@@ -121,10 +124,13 @@ internal sealed class Editor : IDisposable
     public string FilePath => Path.Combine(Dir, "openclaw.json");
     public readonly MainForm Main;
     public readonly ModelEditorControl Control;
+    public static readonly string History = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OpenClawJsonViewer", "history.json");
+    private readonly byte[] kept = File.Exists(History) ? File.ReadAllBytes(History) : null;
 
     public Editor(string json = Sample)
     {
         Ui.Init();
+        if (kept != null) File.Delete(History);
         Directory.CreateDirectory(Dir);
         File.WriteAllText(FilePath, json);
         Main = new MainForm(Dir);
@@ -162,5 +168,7 @@ internal sealed class Editor : IDisposable
     {
         Main.Dispose();
         Directory.Delete(Dir, true);
+        if (kept != null) File.WriteAllBytes(History, kept);
+        else if (File.Exists(History)) File.Delete(History);
     }
 }
