@@ -62,7 +62,7 @@ internal static class Ui
         {
             foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
             {
-                if (!before.Add(f) || !f.Visible) continue;
+                if (!f.Visible || !before.Add(f)) continue;
                 FieldInfo text = f.GetType().GetField("msgbox_text", All);
                 seen.Add(f.Text + "|" + text?.GetValue(f));
                 try { (seen.Count <= answers.Length ? answers[seen.Count - 1] : Ok)(f); }
