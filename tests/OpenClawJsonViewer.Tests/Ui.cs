@@ -124,7 +124,7 @@ internal sealed class Editor : IDisposable
     public string FilePath => Path.Combine(Dir, "openclaw.json");
     public readonly MainForm Main;
     public readonly ModelEditorControl Control;
-    public static readonly string History = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OpenClawJsonViewer", "history.json");
+    public static readonly string History = (string)typeof(MainForm).GetField("HistoryFile", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
     private readonly byte[] kept = File.Exists(History) ? File.ReadAllBytes(History) : null;
 
     public Editor(string json = Sample)
