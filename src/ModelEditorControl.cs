@@ -816,6 +816,7 @@ namespace OpenClawJsonViewer
 
         private void AddProvider()
         {
+            if (currentConfig == null) { MessageBox.Show("当前文件未通过 Schema 验证，已禁止保存以防止覆盖原配置。", "禁止保存", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             using (var dlg = new AddProviderDialog())
             {
                 if (dlg.ShowDialog() != DialogResult.OK) return;
@@ -862,7 +863,7 @@ namespace OpenClawJsonViewer
                     currentConfig.agents.defaults.models[fullRef] = new ModelAlias { alias = mId };
             }
 
-            if (currentConfig == null) currentConfig = new OpenClawConfig();
+            if (currentConfig == null) { MessageBox.Show("当前文件未通过 Schema 验证，已禁止保存以防止覆盖原配置。", "禁止保存", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             if (currentConfig.models == null) currentConfig.models = new ModelsConfig { mode = "merge", providers = new Dictionary<string, ProviderConfig>() };
             if (currentConfig.models.providers == null) currentConfig.models.providers = new Dictionary<string, ProviderConfig>();
             if (currentConfig.agents == null) currentConfig.agents = new AgentsConfig();
@@ -908,7 +909,7 @@ namespace OpenClawJsonViewer
         private void ResetToDefault()
         {
             if (MessageBox.Show("确定恢复缺省？这会删除其他所有供应商和模型，只保留 baidu/ernie-3.5-8k。建议先点右上角的【备份】", "恢复缺省", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
-            if (currentConfig == null) currentConfig = new OpenClawConfig();
+            if (currentConfig == null) { MessageBox.Show("当前文件未通过 Schema 验证，已禁止保存以防止覆盖原配置。", "禁止保存", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             currentConfig.models = new ModelsConfig { mode = "merge", providers = new Dictionary<string, ProviderConfig> { ["免费小模型【测试用】"] = new ProviderConfig { baseUrl = "https://qianfan.baidubce.com/v2", apiKey = "YOUR_QIANFAN_API_KEY", api = "openai-completions", models = new List<ModelDefinition> { new ModelDefinition { id = "ernie-3.5-8k", name = "ernie-3.5-8k", contextWindow = 65536, maxTokens = 8192, reasoning = false } } } } };
             if (currentConfig.agents == null) currentConfig.agents = new AgentsConfig();
             if (currentConfig.agents.defaults == null) currentConfig.agents.defaults = new AgentDefaults();

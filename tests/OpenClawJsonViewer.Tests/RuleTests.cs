@@ -61,7 +61,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void A_file_without_providers_is_refused_and_never_saved()
+    public void A_file_without_providers_is_refused_and_never_saved_nor_replaced_by_the_quick_actions()
     {
         const string bad = @"{ ""models"": { ""mode"": ""merge"" } }";
         Editor ed = null;
@@ -73,6 +73,12 @@ public class RuleTests
             seen = Ui.Dialogs(() => ed.Click("btnSave_Click"));
             Assert.StartsWith("禁止保存|当前文件未通过 Schema 验证", seen.Single());
             Assert.Equal("未通过 Schema 验证，保存已拦截", ed.Status);
+            foreach (string button in new[] { "btnDemo_Click", "btnAddProvider_Click", "btnResetDefault_Click" })
+                Assert.StartsWith("禁止保存|当前文件未通过 Schema 验证", Ui.Dialogs(() => ed.Click(button), f =>
+                {
+                    foreach (Control box in Ui.Controls(f).Where(c => c is TextBox || c is ComboBox)) box.Text = "p";
+                    Ui.Ok(f);
+                }).Last());
             Assert.Equal(bad, File.ReadAllText(ed.FilePath));
             Assert.Empty(Directory.GetFiles(ed.Dir, "*.bak.*"));
         }
