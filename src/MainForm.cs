@@ -153,7 +153,7 @@ namespace OpenClawJsonViewer
                         bounds.Y,
                         bounds.Width - CloseButtonWidth - TextPadding,
                         bounds.Height);
-                    var sf = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter };
+                    using var sf = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter };
                     e.Graphics.DrawString(tab.Text, e.Font, br, textRect, sf);
                 }
 
@@ -162,7 +162,7 @@ namespace OpenClawJsonViewer
                     // This rectangle must match the hit test in TabControl_MouseDown; change
                     // CloseButtonWidth and both move together.
                     Rectangle closeRect = new Rectangle(bounds.Right - CloseButtonWidth, bounds.Y, CloseButtonWidth, bounds.Height);
-                    StringFormat xFormat = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                    using StringFormat xFormat = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
                     var xRectF = new RectangleF(closeRect.X, closeRect.Y, closeRect.Width, closeRect.Height);
                     using (var xFont = new Font(e.Font.FontFamily, e.Font.Size + 1, FontStyle.Bold))
                     {
@@ -182,7 +182,9 @@ namespace OpenClawJsonViewer
                 Rectangle closeRect = new Rectangle(rect.Right - CloseButtonWidth, rect.Top, CloseButtonWidth, rect.Height);
                 if (closeRect.Contains(e.Location))
                 {
+                    TabPage page = tabControl.TabPages[i];
                     tabControl.TabPages.RemoveAt(i);
+                    page.Dispose();
                     return;
                 }
             }

@@ -298,6 +298,7 @@ namespace OpenClawJsonViewer
                     lblApiKeyLbl.Text = isSharedApiKeyProvider ? "API Key（跟随供应商）:" : "API Key:";
                     btnTest.Visible = true; 
                     btnSave.Top = 225; 
+                    btnSave.Left = btnTest.Left - btnSave.Width - 6;
                     btnTest.Top = 225; 
                     grpDetail.Height = 260;
                     grpDetail.Text = "模型详情";
@@ -531,6 +532,8 @@ namespace OpenClawJsonViewer
                 }
                 if (currentModel != null)
                 {
+                    string renamedId = NormalizeModelId(cboModelId.Text);
+                    if (currentConfig.models?.providers?.GetValueOrDefault(currentModel.providerId)?.models?.Any(x => x.id != currentModel.modelId && string.Equals(NormalizeModelId(x.id), renamedId, StringComparison.OrdinalIgnoreCase)) == true) { MessageBox.Show("模型 ID 已存在：" + renamedId, "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning); return false; }
                     int newContextWindow;
                     int.TryParse(txtContext.Text.Replace(",", "").Trim(), out newContextWindow);
                     int newMaxTokens;
@@ -1260,7 +1263,7 @@ namespace OpenClawJsonViewer
         {
             var mi = treeModels.SelectedNode?.Tag as ModelInfo; if (mi == null) return;
             string newId = mi.modelId + "_copy";
-            using (var dlg = new InputDialog("复制模型", "新模型名称(ID)：", newId)) { if (dlg.ShowDialog() != DialogResult.OK) return; newId = NormalizeModelId(dlg.Value); if (string.IsNullOrWhiteSpace(newId)) return; var provider = currentConfig?.models?.providers?.FirstOrDefault(p => p.Key == mi.providerId).Value; if (provider == null) return; provider.models ??= new List<ModelDefinition>(); if (provider.models.Any(x => string.Equals(NormalizeModelId(x.id), newId, StringComparison.OrdinalIgnoreCase))) { MessageBox.Show("模型 ID 已存在：" + newId, "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; } var src = provider.models.First(x => string.Equals(NormalizeModelId(x.id), NormalizeModelId(mi.modelId), StringComparison.OrdinalIgnoreCase)); var newModel = new ModelDefinition { id = newId, name = newId, contextWindow = src.contextWindow, maxTokens = src.maxTokens, reasoning = src.reasoning, apiKey = src.apiKey }; if (src.ExtensionData != null) { newModel.ExtensionData = new Dictionary<string, JsonElement>(src.ExtensionData); } provider.models.Add(newModel); string fullRef = mi.providerId + "/" + newId; if (currentConfig.agents?.defaults?.models != null && !currentConfig.agents.defaults.models.ContainsKey(fullRef)) { currentConfig.agents.defaults.models[fullRef] = new ModelAlias { alias = newId }; } BuildTree(); SelectAndHighlightModel(fullRef); lblStatus.Text = "已复制模型：" + newId + "（未保存，请点击保存更改）"; }
+            using (var dlg = new InputDialog("复制模型", "新模型名称(ID)：", newId)) { if (dlg.ShowDialog() != DialogResult.OK) return; newId = NormalizeModelId(dlg.Value); if (string.IsNullOrWhiteSpace(newId)) return; var provider = currentConfig?.models?.providers?.FirstOrDefault(p => p.Key == mi.providerId).Value; if (provider == null) return; provider.models ??= new List<ModelDefinition>(); if (provider.models.Any(x => string.Equals(NormalizeModelId(x.id), newId, StringComparison.OrdinalIgnoreCase))) { MessageBox.Show("模型 ID 已存在：" + newId, "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; } var src = provider.models.First(x => string.Equals(NormalizeModelId(x.id), NormalizeModelId(mi.modelId), StringComparison.OrdinalIgnoreCase)); var newModel = new ModelDefinition { id = newId, name = newId, contextWindow = src.contextWindow, maxTokens = src.maxTokens, reasoning = src.reasoning, apiKey = src.apiKey, api = src.api }; if (src.ExtensionData != null) { newModel.ExtensionData = new Dictionary<string, JsonElement>(src.ExtensionData); } provider.models.Add(newModel); string fullRef = mi.providerId + "/" + newId; if (currentConfig.agents?.defaults?.models != null && !currentConfig.agents.defaults.models.ContainsKey(fullRef)) { currentConfig.agents.defaults.models[fullRef] = new ModelAlias { alias = newId }; } BuildTree(); SelectAndHighlightModel(fullRef); lblStatus.Text = "已复制模型：" + newId + "（未保存，请点击保存更改）"; }
         }
 
         private async Task PurchaseAndSaveAsync(string email, string packageType, decimal amount)
