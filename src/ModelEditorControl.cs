@@ -511,6 +511,7 @@ namespace OpenClawJsonViewer
                 TakeModelSnapshots();
                 _savedChangedModels.Clear();
                 BuildTree();
+                SelectAndHighlightModel(currentModel?.fullName);
                 if (dupRemoved > 0)
                     lblStatus.Text = $"已加载 {CountModels()} 个模型（清理重复 {dupRemoved} 项） · {currentFilePath}";
                 else

@@ -242,6 +242,11 @@ public class JobTests
         Assert.Equal(Editor.Sample, File.ReadAllText(ed.FilePath));
         ed.Click("menuRedo_Click");
         Assert.Equal(saved, File.ReadAllText(ed.FilePath));
+
+        ed.Click("menuUndo_Click");
+        Assert.Equal("100,000", ed.F<TextBox>("txtContext").Text);
+        Ui.Key(ed.Tree, Keys.Control | Keys.S);
+        Assert.Equal(100000, (int)ed.Provider("deepseek")["models"][0]["contextWindow"]);
     }
 
     [Fact]
