@@ -520,17 +520,21 @@ namespace OpenClawJsonViewer
             catch (Exception ex) { MessageBox.Show("读取失败：" + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error); lblStatus.Text = "读取失败"; }
         }
 
+        // 当前文件未通过 Schema 验证时拦截写入，以防覆盖原配置；返回 true 表示已拦截
+        private bool RefuseUnvalidatedFile()
+        {
+            if (currentConfig != null) return false;
+            MessageBox.Show("当前文件未通过 Schema 验证，已禁止保存以防止覆盖原配置。\n请先打开一个包含 models/providers 的 OpenClaw 配置文件。", "禁止保存", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            lblStatus.Text = "未通过 Schema 验证，保存已拦截";
+            return true;
+        }
+
         private bool SaveJson()
         {
             try
             {
                 if (!File.Exists(currentFilePath)) return false;
-                if (currentConfig == null)
-                {
-                    MessageBox.Show("当前文件未通过 Schema 验证，已禁止保存以防止覆盖原配置。\n请先打开一个包含 models/providers 的 OpenClaw 配置文件。", "禁止保存", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    lblStatus.Text = "未通过 Schema 验证，保存已拦截";
-                    return false;
-                }
+                if (RefuseUnvalidatedFile()) return false;
                 if (currentModel != null)
                 {
                     string renamedId = NormalizeModelId(cboModelId.Text);
@@ -820,7 +824,7 @@ namespace OpenClawJsonViewer
 
         private void AddProvider()
         {
-            if (currentConfig == null) { MessageBox.Show("当前文件未通过 Schema 验证，已禁止保存以防止覆盖原配置。", "禁止保存", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            if (RefuseUnvalidatedFile()) return;
             using (var dlg = new AddProviderDialog())
             {
                 if (dlg.ShowDialog() != DialogResult.OK) return;
@@ -867,7 +871,7 @@ namespace OpenClawJsonViewer
                     currentConfig.agents.defaults.models[fullRef] = new ModelAlias { alias = mId };
             }
 
-            if (currentConfig == null) { MessageBox.Show("当前文件未通过 Schema 验证，已禁止保存以防止覆盖原配置。", "禁止保存", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            if (RefuseUnvalidatedFile()) return;
             if (currentConfig.models == null) currentConfig.models = new ModelsConfig { mode = "merge", providers = new Dictionary<string, ProviderConfig>() };
             if (currentConfig.models.providers == null) currentConfig.models.providers = new Dictionary<string, ProviderConfig>();
             if (currentConfig.agents == null) currentConfig.agents = new AgentsConfig();
@@ -913,7 +917,7 @@ namespace OpenClawJsonViewer
         private void ResetToDefault()
         {
             if (MessageBox.Show("确定恢复缺省？这会删除其他所有供应商和模型，只保留 baidu/ernie-3.5-8k。建议先点右上角的【备份】", "恢复缺省", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
-            if (currentConfig == null) { MessageBox.Show("当前文件未通过 Schema 验证，已禁止保存以防止覆盖原配置。", "禁止保存", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            if (RefuseUnvalidatedFile()) return;
             currentConfig.models = new ModelsConfig { mode = "merge", providers = new Dictionary<string, ProviderConfig> { ["免费小模型【测试用】"] = new ProviderConfig { baseUrl = "https://qianfan.baidubce.com/v2", apiKey = "YOUR_QIANFAN_API_KEY", api = "openai-completions", models = new List<ModelDefinition> { new ModelDefinition { id = "ernie-3.5-8k", name = "ernie-3.5-8k", contextWindow = 65536, maxTokens = 8192, reasoning = false } } } } };
             if (currentConfig.agents == null) currentConfig.agents = new AgentsConfig();
             if (currentConfig.agents.defaults == null) currentConfig.agents.defaults = new AgentDefaults();
