@@ -26,10 +26,10 @@ namespace OpenClawJsonViewer
             {
                 // A directory argument means the config file openclaw.json inside it; any other
                 // value is used as the file path itself.
-                string phInitJsonPath = System.IO.Directory.Exists(_initialStateDir) 
-                    ? System.IO.Path.Combine(_initialStateDir, "openclaw.json") 
+                string initialJsonPath = Directory.Exists(_initialStateDir) 
+                    ? Path.Combine(_initialStateDir, "openclaw.json") 
                     : _initialStateDir;
-                txtJsonPath.Text = phInitJsonPath;
+                txtJsonPath.Text = initialJsonPath;
             }
             else if (string.IsNullOrWhiteSpace(txtJsonPath.Text))
             {
@@ -44,7 +44,7 @@ namespace OpenClawJsonViewer
             // form closes normally.
             this.FormClosing += (s, e) => SaveHistory();
 
-            // 加载插件（复用 PluginLoader）
+            // 加载插件
             PluginLoader.LoadPlugins(this);
 
             // 监听标签切换，找到标签后自动更新配置文件路径
