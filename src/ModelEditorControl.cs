@@ -216,9 +216,8 @@ namespace OpenClawJsonViewer
         private void treeModels_AfterSelect(object sender, TreeViewEventArgs e)
         {
             var tag = e.Node?.Tag;
-            if (tag is ModelInfo) 
+            if (tag is ModelInfo mi) 
             { 
-                    var mi = (ModelInfo)tag;
                     currentModel = mi; 
                     var provider = currentConfig?.models?.providers?.FirstOrDefault(p => p.Key == mi.providerId).Value; 
                     var model = provider?.models?.FirstOrDefault(x => x.id == mi.modelId); 
@@ -368,12 +367,12 @@ namespace OpenClawJsonViewer
             if (!int.TryParse(txtContext.Text.Replace(",", ""), out contextWindow)) contextWindow = 0;
             int maxTokens;
             if (!int.TryParse(txtMaxTokens.Text.Replace(",", ""), out maxTokens)) maxTokens = 0;
-            string officialNote, officialWarn;
-            ModelRegistry.CompareWithOfficial(currentModel.providerId, currentModel.modelId, contextWindow, maxTokens, out officialNote, out officialWarn);
-            if (!string.IsNullOrEmpty(officialNote) || !string.IsNullOrEmpty(officialWarn))
+            string contextDiff, maxTokensDiff;
+            ModelRegistry.CompareWithOfficial(currentModel.providerId, currentModel.modelId, contextWindow, maxTokens, out contextDiff, out maxTokensDiff);
+            if (!string.IsNullOrEmpty(contextDiff) || !string.IsNullOrEmpty(maxTokensDiff))
             {
                 lblValidationHint.ForeColor = Color.FromArgb(180, 100, 0);
-                lblValidationHint.Text = string.Join(" | ", new[] { officialNote, officialWarn }.Where(s => !string.IsNullOrEmpty(s)));
+                lblValidationHint.Text = string.Join(" | ", new[] { contextDiff, maxTokensDiff }.Where(s => !string.IsNullOrEmpty(s)));
             }
         }
 
