@@ -146,7 +146,7 @@ namespace OpenClawJsonViewer
         }
         private void menuUndo_Click(object sender, EventArgs e) { Undo(); }
         private void menuRedo_Click(object sender, EventArgs e) { Redo(); }
-        private async void btnSave_Click(object sender, EventArgs e) { if (SaveJson()) lblStatus.Text = "配置已保存！"; }
+        private void btnSave_Click(object sender, EventArgs e) { if (SaveJson()) lblStatus.Text = "配置已保存！"; }
         private void btnTest_Click(object sender, EventArgs e) { TestModelConnection(); }
         private void ctxDuplicate_Click(object sender, EventArgs e) { DuplicateSelectedModel(); }
         private void ctxDelete_Click(object sender, EventArgs e) { DeleteSelectedModel(); }
@@ -910,7 +910,7 @@ namespace OpenClawJsonViewer
             BuildTree();
             SelectAndHighlightModel("welravia/deepseek-chat");
             AutoSaveJson();
-            lblStatus.Text = $"Demo：已创建 {"welravia"}等模型（来源:{clawgooModelList.source}，TTL:{clawgooModelList.ttlSec}s，URL:{clawgooModelList.remoteUrl}）（已自动保存）";
+            lblStatus.Text = $"Demo：已创建 welravia等模型（来源:{clawgooModelList.source}，TTL:{clawgooModelList.ttlSec}s，URL:{clawgooModelList.remoteUrl}）（已自动保存）";
         }
 
         private void ResetToDefault()
@@ -1096,9 +1096,7 @@ namespace OpenClawJsonViewer
 
                 foreach (var payload in payloads)
                 {
-                    var pair = await SendAsync(payload);
-                    response = pair.resp;
-                    responseBody = pair.body;
+                    (response, responseBody) = await SendAsync(payload);
 
                     if (response.IsSuccessStatusCode)
                     {
@@ -1226,8 +1224,7 @@ namespace OpenClawJsonViewer
                         string full = providerId + "/" + rawId;
                         string display = NormalizeDisplayText(m.name);
                         if (string.IsNullOrWhiteSpace(display)) display = rawId;
-                        string key = display;
-                        if (!usedDisplayNames.Add(key)) display = display + " 〔" + rawId + "〕"; // 显示名冲突则加 ID
+                        if (!usedDisplayNames.Add(display)) display = display + " 〔" + rawId + "〕"; // 显示名冲突则加 ID
                         var modelInfo = new ModelInfo { providerId = providerId, modelId = rawId, fullName = full, displayName = display, contextWindow = m.contextWindow, apiKey = !string.IsNullOrEmpty(m.apiKey) ? m.apiKey : provider.apiKey };
                         var child = new TreeNode(display) { Tag = modelInfo, ForeColor = Color.Black };
                         node.Nodes.Add(child);
