@@ -117,12 +117,9 @@ namespace OpenClawJsonViewer
             lblValidationHint.Text = "";
             txtMaxTokens.BackColor = Color.White;
             if (currentModel == null) return;
-            int contextWindow;
-            int.TryParse(txtContext.Text.Replace(",", ""), out contextWindow);
-            int maxTokens;
-            if (!int.TryParse(txtMaxTokens.Text.Replace(",", ""), out maxTokens)) return;
-            List<string> errors, warnings;
-            ModelRegistry.Validate(contextWindow, maxTokens, out errors, out warnings);
+            int.TryParse(txtContext.Text.Replace(",", ""), out int contextWindow);
+            if (!int.TryParse(txtMaxTokens.Text.Replace(",", ""), out int maxTokens)) return;
+            ModelRegistry.Validate(contextWindow, maxTokens, out List<string> errors, out List<string> warnings);
             if (errors.Count > 0)
             {
                 lblValidationHint.ForeColor = Color.FromArgb(200, 0, 0);
@@ -363,12 +360,9 @@ namespace OpenClawJsonViewer
         private void ShowOfficialSpecHint()
         {
             if (currentModel == null) return;
-            int contextWindow;
-            if (!int.TryParse(txtContext.Text.Replace(",", ""), out contextWindow)) contextWindow = 0;
-            int maxTokens;
-            if (!int.TryParse(txtMaxTokens.Text.Replace(",", ""), out maxTokens)) maxTokens = 0;
-            string contextDiff, maxTokensDiff;
-            ModelRegistry.CompareWithOfficial(currentModel.providerId, currentModel.modelId, contextWindow, maxTokens, out contextDiff, out maxTokensDiff);
+            if (!int.TryParse(txtContext.Text.Replace(",", ""), out int contextWindow)) contextWindow = 0;
+            if (!int.TryParse(txtMaxTokens.Text.Replace(",", ""), out int maxTokens)) maxTokens = 0;
+            ModelRegistry.CompareWithOfficial(currentModel.providerId, currentModel.modelId, contextWindow, maxTokens, out string contextDiff, out string maxTokensDiff);
             if (!string.IsNullOrEmpty(contextDiff) || !string.IsNullOrEmpty(maxTokensDiff))
             {
                 lblValidationHint.ForeColor = Color.FromArgb(180, 100, 0);
@@ -496,8 +490,7 @@ namespace OpenClawJsonViewer
                 if (!File.Exists(currentFilePath)) { lblStatus.Text = "文件不存在: " + currentFilePath; return; }
                 rawJsonText = File.ReadAllText(currentFilePath);
                 using var doc = JsonDocument.Parse(rawJsonText);
-                string schemaError;
-                if (!SchemaValidator.Validate(doc, out schemaError))
+                if (!SchemaValidator.Validate(doc, out string schemaError))
                 {
                     currentConfig = null;
                     currentModel = null;
@@ -538,12 +531,9 @@ namespace OpenClawJsonViewer
                 {
                     string renamedId = NormalizeModelId(cboModelId.Text);
                     if (currentConfig.models?.providers?.GetValueOrDefault(currentModel.providerId)?.models?.Any(x => x.id != currentModel.modelId && string.Equals(NormalizeModelId(x.id), renamedId, StringComparison.OrdinalIgnoreCase)) == true) { MessageBox.Show("模型 ID 已存在：" + renamedId, "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning); return false; }
-                    int newContextWindow;
-                    int.TryParse(txtContext.Text.Replace(",", "").Trim(), out newContextWindow);
-                    int newMaxTokens;
-                    int.TryParse(txtMaxTokens.Text.Replace(",", "").Trim(), out newMaxTokens);
-                    List<string> errors, warnings;
-                    ModelRegistry.Validate(newContextWindow, newMaxTokens, out errors, out warnings);
+                    int.TryParse(txtContext.Text.Replace(",", "").Trim(), out int newContextWindow);
+                    int.TryParse(txtMaxTokens.Text.Replace(",", "").Trim(), out int newMaxTokens);
+                    ModelRegistry.Validate(newContextWindow, newMaxTokens, out List<string> errors, out List<string> warnings);
                     if (errors.Count > 0)
                     {
                         var result = MessageBox.Show("以下问题需要修复：\n\n" + string.Join("\n", errors.Select(e => "· " + e)) + "\n\n是否仍然保存？", "校验错误", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
@@ -588,11 +578,9 @@ namespace OpenClawJsonViewer
                                 currentModel.modelId = newId;
                                 currentModel.fullName = newFull;
                             }
-                            int contextWindow;
-                            if (int.TryParse(txtContext.Text.Replace(",", "").Trim(), out contextWindow) && contextWindow > 0) m.contextWindow = contextWindow;
+                            if (int.TryParse(txtContext.Text.Replace(",", "").Trim(), out int contextWindow) && contextWindow > 0) m.contextWindow = contextWindow;
                             else if (m.contextWindow <= 0) m.contextWindow = 8192;
-                            int maxTokens;
-                            if (int.TryParse(txtMaxTokens.Text.Replace(",", "").Trim(), out maxTokens) && maxTokens > 0) m.maxTokens = maxTokens;
+                            if (int.TryParse(txtMaxTokens.Text.Replace(",", "").Trim(), out int maxTokens) && maxTokens > 0) m.maxTokens = maxTokens;
                             else if (m.maxTokens <= 0) m.maxTokens = 4096;
                             bool isOllama = string.Equals(currentModel.providerId, "ollama", StringComparison.OrdinalIgnoreCase);
                             bool isSharedApiKeyProvider = IsSharedApiKeyProvider(currentModel.providerId);
@@ -747,8 +735,7 @@ namespace OpenClawJsonViewer
                 {
                     string key = pkv.Key + "/" + m.id;
                     string cur = $"{m.id}|{m.contextWindow}|{m.apiKey ?? pkv.Value.apiKey}|{m.api ?? pkv.Value.api}";
-                    string orig;
-                    if (!_originalModelSnapshots.TryGetValue(key, out orig) || orig != cur)
+                    if (!_originalModelSnapshots.TryGetValue(key, out string orig) || orig != cur)
                         _savedChangedModels.Add(key);
                 }
             }
