@@ -85,7 +85,7 @@ namespace OpenClawJsonViewer
 
         private RichTextBox CreateBox()
         {
-            var box = new RichTextBox
+            return new RichTextBox
             {
                 Dock = DockStyle.Fill,
                 Font = new Font("Consolas", 10),
@@ -96,7 +96,6 @@ namespace OpenClawJsonViewer
                 ReadOnly = true,
                 ScrollBars = RichTextBoxScrollBars.Both
             };
-            return box;
         }
 
         private void ShowDiff(string a, string b)
